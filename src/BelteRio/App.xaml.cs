@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace BelteRio
+{
+    public partial class App : Application
+    {
+        
+    }
+}
