@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using TelsaLio.EMVTagXML;
+using static TelsaLio.EMVTagXML;
 using TelsaLio;
-using TelsaLio.utils;
+using static TelsaLio.utils;
 
 namespace ApolloDTE.Models.V5
 {
@@ -83,15 +83,15 @@ namespace ApolloDTE.Models.V5
         /// </summary>
         public async Task<bool> LoadTagsToDevice(object HSM, TAGconfig Tags)
         {
-            AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string> PrepareTags =
+            AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string> PrepareTags = new AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string>(
                 async (TagTypeValue tagType, int slot, int database, TagCfg[] tags) =>
                 {
                     string tagsData = string.Join("", tags.Select(x=>x.ToString()));
                     string FA = "FA82" + (tagsData.Length / 2).ToString("X4") + tagsData;
                     return await Device.CBCMAC((await Device.GetDSN()) + FA, HSM);
-                };
+                });
 
-            AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string, bool> UpdateTags =
+            AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string, bool> UpdateTags = new AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string, bool>(
                 async (TagTypeValue tagType, int slot, int database, TagCfg[] tags, string token) =>
                 {
                     if (tagType == TagTypeValue.Reader) slot = 1;
@@ -106,8 +106,8 @@ namespace ApolloDTE.Models.V5
                         await WriteDRLTagData(database, slot, DSN + FA + token);
                     else throw new InvalidOperationException(String.Format("Tag type ({0}) is not supported!", tagType));
                     return Device.GetResultCode() == 0;
-                };
-            bool success = await TAGconfig.UpdateConfig1(Tags, PrepareTags, UpdateTags);
+                });
+            bool success = await EMVTagXML.UpdateConfig1(Tags, PrepareTags, UpdateTags);
             if (success)
             {
                 Int32 db = Int32.Parse(Tags.PaymentBrandGroupID, System.Globalization.NumberStyles.HexNumber);
@@ -383,7 +383,7 @@ namespace ApolloDTE.Models.V5
                 IEnumerable<KeyValuePair<string, string>> matched;
                 IEnumerable<KeyValuePair<string, string>> unmatched;
                 CompareList(tagList, targetList, out matched, out unmatched, 
-                    (x, y) => x.Key.CompareTo(y.Key) * x.Value.CompareTo(y.Value));
+                    (x, y) => x.Key.CompareTo(y.Key) != 0 ? x.Key.CompareTo(y.Key) : x.Value.CompareTo(y.Value));
 
                 return unmatched.ToDictionary(x => x.Key, x => x.Value);
             }

@@ -1,10 +1,9 @@
 using TelsaLio;
-using TelsaLio.CAPK;
+using static TelsaLio.CAPK;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ApolloDTE.Models.V5.Interfaces;
 
 namespace ApolloDTE.Models.V5
 {

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TelsaLio;
-using ApolloDTE.Models.V5.Interfaces;
 using System.Text.RegularExpressions;
-using MTSCRANET.MTSCRAWrapper;
+using static MTSCRANET.MTSCRAWrapper;
 
 namespace ApolloDTE.Models.V5
 {
@@ -271,6 +270,11 @@ namespace ApolloDTE.Models.V5
                 }
             }
             throw new InvalidOperationException("Invalid Data to Send!");
+        }
+
+        public Task<IData> SendSecureCommand(IData Command, object HSM = null)
+        {
+            throw new NotSupportedException();
         }
         protected V5DeviceInfo _DeviceInfo;
         protected V5CAPK _CAPKAccess;

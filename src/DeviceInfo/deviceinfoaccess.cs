@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ApolloDTE.Models.V5.Interfaces;
 
 namespace ApolloDTE.Models.V5
 {

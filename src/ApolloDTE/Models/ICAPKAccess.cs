@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using TelsaLio.CAPK;
+using static TelsaLio.CAPK;
 
 namespace ApolloDTE.Models
 {

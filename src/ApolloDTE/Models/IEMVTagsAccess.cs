@@ -1,4 +1,4 @@
-using TelsaLio.EMVTagXML;
+using static TelsaLio.EMVTagXML;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,6 +1,6 @@
 using ApolloDTE.Models;
 using TelsaLio;
-using TelsaLio.CAPK;
+using static TelsaLio.CAPK;
 using System;
 using System.Collections.Generic;
 using System.Linq;

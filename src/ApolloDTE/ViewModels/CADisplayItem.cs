@@ -1,5 +1,5 @@
 using TelsaLio;
-using TelsaLio.CAPK;
+using static TelsaLio.CAPK;
 using System;
 
 namespace ApolloDTE.ViewModels

@@ -189,11 +189,11 @@ namespace TelsaLio
             var strTagList = tag.ToTagList();
             if (!string.IsNullOrWhiteSpace(strTagList))
             {
-                bool bContinue = buildPackage(slot, database, strTagList);
+                bool bContinue = buildPackage.Invoke(slot, database, strTagList);
                 string tagcontent = buildPackage.GetResult();
                 if (bContinue)
                 {
-                    bContinue = Update(slot, database, strTagList, tagcontent);
+                    bContinue = Update.Invoke(slot, database, strTagList, tagcontent);
                     return bContinue;
                 }
             }
@@ -206,11 +206,11 @@ namespace TelsaLio
             var strTagList = tag;
             if (!string.IsNullOrWhiteSpace(strTagList))
             {
-                bool bContinue = buildPackage(slot, database, strTagList);
+                bool bContinue = buildPackage.Invoke(slot, database, strTagList);
                 string tagcontent = buildPackage.GetResult();
                 if (bContinue)
                 {
-                    bContinue = Update(slot, database, strTagList, tagcontent);
+                    bContinue = Update.Invoke(slot, database, strTagList, tagcontent);
                     return bContinue;
                 }
             }
@@ -222,11 +222,11 @@ namespace TelsaLio
             var strTagList = tag;
             if (!string.IsNullOrWhiteSpace(strTagList))
             {
-                bool bContinue = buildPackage(slot, database, strTagList);
+                bool bContinue = buildPackage.Invoke(slot, database, strTagList);
                 string tagcontent = buildPackage.GetResult();
                 if (bContinue)
                 {
-                    bContinue = await Update(slot, database, strTagList, tagcontent);
+                    bContinue = await Update.Invoke(slot, database, strTagList, tagcontent);
                     return bContinue;
                 }
             }
@@ -238,11 +238,11 @@ namespace TelsaLio
             var strTagList = tag;
             if (!string.IsNullOrWhiteSpace(strTagList))
             {
-                bool bContinue = await buildPackage(slot, database, strTagList);
+                bool bContinue = await buildPackage.Invoke(slot, database, strTagList);
                 string tagcontent = buildPackage.GetResult();
                 if (bContinue)
                 {
-                    bContinue = await Update(slot, database, strTagList, tagcontent);
+                    bContinue = await Update.Invoke(slot, database, strTagList, tagcontent);
                     return bContinue;
                 }
             }
@@ -255,11 +255,11 @@ namespace TelsaLio
             var strTagList = tag;
             if (strTagList != null)
             {
-                bool bContinue = await buildPackage(slot, database, strTagList);
+                bool bContinue = await buildPackage.Invoke(slot, database, strTagList);
                 string tagcontent = buildPackage.GetResult();
                 if (bContinue)
                 {
-                    bContinue = await Update(slot, database, strTagList, tagcontent);
+                    bContinue = await Update.Invoke(slot, database, strTagList, tagcontent);
                     return bContinue;
                 }
             }

@@ -1,5 +1,5 @@
 using TelsaLio;
-using TelsaLio.EMVTagXML;
+using static TelsaLio.EMVTagXML;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using DataTrans;
 using TelsaLio;
 using MTCMS;
 using System;
