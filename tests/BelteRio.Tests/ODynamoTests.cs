@@ -19,7 +19,6 @@ namespace BelteRio.Tests
     {
         private oDynamoDevice Device = new oDynamoDevice();
         private bool? Connected;
-        private int SlotChanges;
 
         private async Task Open()
         {
@@ -29,38 +28,10 @@ namespace BelteRio.Tests
             Assert.True(await Device.Open(devs.First()));
         }
 
-        private async Task<ApolloEMVTagsTabViewModel> OpenTagsTab()
+        private async Task<TagsTab> OpenTagsTab()
         {
             await Open();
-            var vm = new ApolloEMVTagsTabViewModel(Device);
-            vm.PropertyChanged += (s, e) => { if (e.PropertyName == "SelectedSlot") SlotChanges++; };
-            vm.AttachDevice(Device);
-            await Ui.Until(() => SlotChanges == 2);
-            return vm;
-        }
-
-        private async Task Operation(ApolloEMVTagsTabViewModel vm, string operation, int slot = 1)
-        {
-            int before = SlotChanges;
-            vm.SelectedOperation = operation;
-            await Ui.Until(() => SlotChanges > before);
-            vm.SelectedSlot = slot;
-        }
-
-        private async Task Send(ApolloEMVTagsTabViewModel vm, string tag, string logged)
-        {
-            vm.TagToAccess = tag;
-            vm.SendCommand.Execute(null);
-            await Ui.Until(() => vm.Log != null && vm.Log.Contains(logged));
-        }
-
-        private async Task<List<EMVTagListViewModel.TagItem>> Get(ApolloEMVTagsTabViewModel vm, string tag = null)
-        {
-            vm.Tags.Clear();
-            vm.TagToAccess = tag;
-            vm.SendCommand.Execute(null);
-            await Ui.Until(() => vm.Tags.Tags != null);
-            return vm.Tags.Tags.ToList();
+            return await TagsTab.Attach(Device);
         }
 
         [Fact]
@@ -77,42 +48,42 @@ namespace BelteRio.Tests
         [Fact]
         public async Task SetThenGetTerminalTag()
         {
-            var vm = await OpenTagsTab();
-            await Operation(vm, "Set Terminal Tag");
-            await Send(vm, "9F1A020840", "Set reader tag successfully");
+            var tab = await OpenTagsTab();
+            await tab.Operation("Set Terminal Tag");
+            await tab.Send("9F1A020840", "Set reader tag successfully");
 
-            await Operation(vm, "Get Terminal Tag");
-            var tag = Assert.Single(await Get(vm, "9F1A"));
+            await tab.Operation("Get Terminal Tag");
+            var tag = Assert.Single(await tab.Get("9F1A"));
             Assert.Equal(("9F1A", "2", "0840", "Terminal Country Code"), (tag.Tag, tag.Length, tag.Value, tag.Description));
 
-            await Operation(vm, "Get All Terminal Tags");
-            Assert.Equal(new[] { "9F1A" }, (await Get(vm)).Select(x => x.Tag));
+            await tab.Operation("Get All Terminal Tags");
+            Assert.Equal(new[] { "9F1A" }, (await tab.Get()).Select(x => x.Tag));
         }
 
         [Fact]
         public async Task SetThenGetApplicationTagOnItsSlot()
         {
-            var vm = await OpenTagsTab();
-            await Operation(vm, "Set Application Tag", 3);
-            await Send(vm, "9F0607A0000000041010", "Set reader tag successfully");
+            var tab = await OpenTagsTab();
+            await tab.Operation("Set Application Tag", 3);
+            await tab.Send("9F0607A0000000041010", "Set reader tag successfully");
 
-            await Operation(vm, "Get Application Tag", 3);
-            Assert.Equal("A0000000041010", Assert.Single(await Get(vm, "9F06")).Value);
-            await Operation(vm, "Get Application Tag", 1);
-            Assert.Empty(await Get(vm, "9F06"));
+            await tab.Operation("Get Application Tag", 3);
+            Assert.Equal("A0000000041010", Assert.Single(await tab.Get("9F06")).Value);
+            await tab.Operation("Get Application Tag", 1);
+            Assert.Empty(await tab.Get("9F06"));
         }
 
         [Fact]
         public async Task ResetDatabaseClearsTheTags()
         {
-            var vm = await OpenTagsTab();
-            await Operation(vm, "Set Terminal Tag");
-            await Send(vm, "9F1A020840", "Set reader tag successfully");
+            var tab = await OpenTagsTab();
+            await tab.Operation("Set Terminal Tag");
+            await tab.Send("9F1A020840", "Set reader tag successfully");
 
-            vm.ResetDatabaseCommand.Execute(null);
-            await Ui.Until(() => vm.Log.Contains("Reset database(Contact) successfully"));
-            await Operation(vm, "Get All Terminal Tags");
-            Assert.Empty(await Get(vm));
+            tab.Vm.ResetDatabaseCommand.Execute(null);
+            await Ui.Until(() => tab.Vm.Log.Contains("Reset database(Contact) successfully"));
+            await tab.Operation("Get All Terminal Tags");
+            Assert.Empty(await tab.Get());
         }
 
         [Fact]
@@ -134,10 +105,10 @@ namespace BelteRio.Tests
         [Fact]
         public async Task DrlOperationReportsThatThereIsNoDrl()
         {
-            var vm = await OpenTagsTab();
-            vm.SelectedOperation = "Get All DRL Tags";
-            vm.SendCommand.Execute(null);
-            await Ui.Until(() => vm.Log != null && vm.Log.Contains("Exception - No DRL for oDynamo"));
+            var tab = await OpenTagsTab();
+            tab.Vm.SelectedOperation = "Get All DRL Tags";
+            tab.Vm.SendCommand.Execute(null);
+            await Ui.Until(() => tab.Vm.Log != null && tab.Vm.Log.Contains("Exception - No DRL for oDynamo"));
         }
     }
 }
