@@ -1,64 +1,21 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using ApolloDTE;
 using ApolloDTE.Models;
 using ApolloDTE.Models.oDynamo;
-using ApolloDTE.ViewModels;
 using TelsaLio;
 using Xunit;
 
 namespace BelteRio.Tests
 {
     /// <summary>
-    /// The jobs on the oDynamo reader (the MTCMS stand-in), joined as MainWindowViewModel joins them
+    /// The jobs on the oDynamo reader (the MTCMS stand-in)
     /// </summary>
-    public class ODynamoTests
+    public class ODynamoTests : ReaderTests
     {
-        private oDynamoDevice Device = new oDynamoDevice();
-        private bool? Connected;
-
-        private async Task Open()
-        {
-            Global.Init();
-            Device.ConnectionStateChanged += (s, e) => Connected = e;
-            IEnumerable<string> devs = await Device.GetDeviceList();
-            Assert.True(await Device.Open(devs.First()));
-        }
-
-        private async Task<TagsTab> OpenTagsTab()
-        {
-            await Open();
-            return await TagsTab.Attach(Device);
-        }
-
-        [Fact]
-        public async Task OpenReportsSerialNumberAndFirmware()
-        {
-            await Open();
-            await Ui.Until(() => Connected == true);
-            var info = (IDeviceInfo)Device.GetFunctionModel(typeof(IDeviceInfo));
-
-            Assert.Equal("B212345678", (await info.GetInfo("SerialNumber")).Value);
-            Assert.Equal("1000000001", (await info.GetInfo("FirmwareVersion")).Value);
-        }
-
-        [Fact]
-        public async Task SetThenGetTerminalTag()
-        {
-            var tab = await OpenTagsTab();
-            await tab.Operation("Set Terminal Tag");
-            await tab.Send("9F1A020840", "Set reader tag successfully");
-
-            await tab.Operation("Get Terminal Tag");
-            var tag = Assert.Single(await tab.Get("9F1A"));
-            Assert.Equal(("9F1A", "2", "0840", "Terminal Country Code"), (tag.Tag, tag.Length, tag.Value, tag.Description));
-
-            await tab.Operation("Get All Terminal Tags");
-            Assert.Equal(new[] { "9F1A" }, (await tab.Get()).Select(x => x.Tag));
-        }
+        private protected override IDevice Device { get; } = new oDynamoDevice();
+        protected override string SerialNumber => "B212345678";
+        protected override string FirmwareVersion => "1000000001";
 
         [Fact]
         public async Task SetThenGetApplicationTagOnItsSlot()
@@ -71,19 +28,6 @@ namespace BelteRio.Tests
             Assert.Equal("A0000000041010", Assert.Single(await tab.Get("9F06")).Value);
             await tab.Operation("Get Application Tag", 1);
             Assert.Empty(await tab.Get("9F06"));
-        }
-
-        [Fact]
-        public async Task ResetDatabaseClearsTheTags()
-        {
-            var tab = await OpenTagsTab();
-            await tab.Operation("Set Terminal Tag");
-            await tab.Send("9F1A020840", "Set reader tag successfully");
-
-            tab.Vm.ResetDatabaseCommand.Execute(null);
-            await Ui.Until(() => tab.Vm.Log.Contains("Reset database(Contact) successfully"));
-            await tab.Operation("Get All Terminal Tags");
-            Assert.Empty(await tab.Get());
         }
 
         [Fact]

@@ -12,57 +12,25 @@ using Xunit;
 namespace BelteRio.Tests
 {
     /// <summary>
-    /// The jobs on the V5 reader (the native MTSCRA stand-in), joined as MainWindowViewModel joins them.
-    /// The simulated reader is one per process: each test works in a database of its own.
+    /// The jobs on the V5 reader (the native MTSCRA stand-in). The simulated reader is one per process:
+    /// the tests that write work in databases of their own, but for database 0 of the tests they share with oDynamo.
     /// </summary>
-    public class V5Tests
+    public class V5Tests : ReaderTests
     {
-        private V5Device Device = new V5Device();
-        private bool? Connected;
-
-        private async Task Open()
-        {
-            Global.Init();
-            Device.ConnectionStateChanged += (s, e) => Connected = e;
-            IEnumerable<string> devs = await Device.GetDeviceList();
-            Assert.StartsWith("USB", Assert.Single(devs));
-            Assert.True(await Device.Open(devs.First()));
-        }
-
-        private async Task<TagsTab> OpenTagsTab(int database)
-        {
-            await Open();
-            var tab = await TagsTab.Attach(Device);
-            await tab.Database(database);
-            return tab;
-        }
+        private V5Device V5 = new V5Device();
+        private protected override IDevice Device => V5;
+        protected override string SerialNumber => "B5V12345";
+        protected override string FirmwareVersion => "1000003355 A";
 
         [Fact]
-        public async Task OpenReportsSerialNumberAndFirmwareAndTakesTheDate()
+        public async Task OpenListsTheUsbReaderAndTakesTheDate()
         {
-            await Open();
+            Assert.StartsWith("USB", Assert.Single(await Open()));
             Assert.True(Connected);
-            Assert.True(Device.Opened);
-            var info = (IDeviceInfo)Device.GetFunctionModel(typeof(IDeviceInfo));
-            Assert.Equal("B5V12345", (await info.GetInfo("SerialNumber")).Value);
-            Assert.Equal("1000003355 A", (await info.GetInfo("FirmwareVersion")).Value);
+            Assert.True(V5.Opened);
 
             // the set date and time command that MainWindowViewModel sends after connecting
-            Assert.Equal("00000000", await Device.SendExtendedCommand("030C001C00" + new string('0', 32) + "0C0B0A1E000012" + "00000000"));
-        }
-
-        [Fact]
-        public async Task SetThenGetTerminalTag()
-        {
-            var tab = await OpenTagsTab(0);
-            await tab.Operation("Set Terminal Tag");
-            await tab.Send("9F1A020840", "Set reader tag successfully");
-
-            await tab.Operation("Get Terminal Tag");
-            var tag = Assert.Single(await tab.Get("9F1A"));
-            Assert.Equal(("9F1A", "2", "0840", "Terminal Country Code"), (tag.Tag, tag.Length, tag.Value, tag.Description));
-            await tab.Operation("Get All Terminal Tags");
-            Assert.Contains("9F1A", (await tab.Get()).Select(x => x.Tag));
+            Assert.Equal("00000000", await V5.SendExtendedCommand("030C001C00" + new string('0', 32) + "0C0B0A1E000012" + "00000000"));
         }
 
         [Fact]
@@ -90,19 +58,6 @@ namespace BelteRio.Tests
 
             await tab.Operation("Get DRL Tag", 2);
             Assert.Equal("000000010000", Assert.Single(await tab.Get("DFDF30")).Value);
-        }
-
-        [Fact]
-        public async Task ResetDatabaseClearsTheTags()
-        {
-            var tab = await OpenTagsTab(3);
-            await tab.Operation("Set Terminal Tag");
-            await tab.Send("9F1A020840", "Set reader tag successfully");
-
-            tab.Vm.ResetDatabaseCommand.Execute(null);
-            await Ui.Until(() => tab.Vm.Log.Contains("Reset database(ExpressPay) successfully"));
-            await tab.Operation("Get All Terminal Tags");
-            Assert.Empty(await tab.Get());
         }
 
         [Fact]
@@ -164,7 +119,7 @@ namespace BelteRio.Tests
         [Fact]
         public async Task GetTagWithATypingMistakeIsLogged()
         {
-            var tab = await OpenTagsTab(0);
+            var tab = await OpenTagsTab();
             await tab.Operation("Get Terminal Tag");
             await tab.Send("9F1G", "Exception - Failed on extended command");
         }
