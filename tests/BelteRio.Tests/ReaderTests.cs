@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ApolloDTE;
 using ApolloDTE.Models;
+using TelsaLio;
 using Xunit;
 
 namespace BelteRio.Tests
@@ -16,6 +18,11 @@ namespace BelteRio.Tests
         private protected abstract IDevice Device { get; }
         protected abstract string SerialNumber { get; }
         protected abstract string FirmwareVersion { get; }
+        /// <summary>
+        /// A TAGconfig file in which 9F1A is 0840 and 5F2A is 0978
+        /// </summary>
+        protected abstract string TagFile { get; }
+        protected virtual int ApplicationDatabase => 0;
         protected bool? Connected;
 
         protected async Task<IEnumerable<string>> Open()
@@ -62,6 +69,25 @@ namespace BelteRio.Tests
         }
 
         [Fact]
+        public async Task SetThenGetApplicationTagInItsDatabaseAndSlot()
+        {
+            var tab = await OpenTagsTab(ApplicationDatabase);
+            await tab.Operation("Set Application Tag", 3);
+            await tab.Send("9F0607A0000000041010", "Set reader tag successfully");
+
+            await tab.Operation("Get Application Tag", 3);
+            Assert.Equal("A0000000041010", Assert.Single(await tab.Get("9F06")).Value);
+            await tab.Operation("Get Application Tag", 1);
+            Assert.Empty(await tab.Get("9F06"));
+            if (ApplicationDatabase != 0)
+            {
+                await tab.Database(0);
+                await tab.Operation("Get Application Tag", 3);
+                Assert.Empty(await tab.Get("9F06"));
+            }
+        }
+
+        [Fact]
         public async Task ResetDatabaseClearsTheTags()
         {
             var tab = await OpenTagsTab();
@@ -72,6 +98,23 @@ namespace BelteRio.Tests
             await Ui.Until(() => tab.Vm.Log.Contains("Reset database(Contact) successfully"));
             await tab.Operation("Get All Terminal Tags");
             Assert.Empty(await tab.Get());
+        }
+
+        [Fact]
+        public async Task LoadThenVerifyTagFileReportsAChangedValue()
+        {
+            // what LoadTagsFromFile and VerifyTagsWithFile do after their file dialog
+            await Open();
+            var access = (IEMVTagsAccess)Device.GetFunctionModel(typeof(IEMVTagsAccess));
+            var tags = EMVTagXML.TAGconfig.fromFile(TagFile);
+            Assert.True(await access.LoadTagsToDevice(Global.Hsm, tags));
+            Assert.Empty(await access.CompareTagsWithDevice(Global.Hsm, tags));
+
+            // 9F1A changed to the value that 5F2A holds
+            string changed = Path.GetTempFileName();
+            File.WriteAllText(changed, File.ReadAllText(TagFile).Replace("<TagValue>0840</TagValue>", "<TagValue>0978</TagValue>"));
+            var result = await access.CompareTagsWithDevice(Global.Hsm, EMVTagXML.TAGconfig.fromFile(changed));
+            Assert.Equal(new[] { KeyValuePair.Create("9F1A", "0978") }, result);
         }
     }
 }

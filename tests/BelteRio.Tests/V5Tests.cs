@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ApolloDTE;
@@ -12,8 +11,8 @@ using Xunit;
 namespace BelteRio.Tests
 {
     /// <summary>
-    /// The jobs on the V5 reader (the native MTSCRA stand-in). The simulated reader is one per process:
-    /// the tests that write work in databases of their own, but for database 0 of the tests they share with oDynamo.
+    /// The jobs on the V5 reader (the native MTSCRA stand-in). The simulated reader is one per process and the tests
+    /// of a class run one after another; those that write beyond database 0 each take a database of their own.
     /// </summary>
     public class V5Tests : ReaderTests
     {
@@ -21,6 +20,8 @@ namespace BelteRio.Tests
         private protected override IDevice Device => V5;
         protected override string SerialNumber => "B5V12345";
         protected override string FirmwareVersion => "1000003355 A";
+        protected override string TagFile => "Data/V5TagConfig.xml";
+        protected override int ApplicationDatabase => 2;
 
         [Fact]
         public async Task OpenListsTheUsbReaderAndTakesTheDate()
@@ -34,22 +35,6 @@ namespace BelteRio.Tests
         }
 
         [Fact]
-        public async Task SetThenGetApplicationTagInItsDatabaseAndSlot()
-        {
-            var tab = await OpenTagsTab(2);
-            await tab.Operation("Set Application Tag", 3);
-            await tab.Send("9F0607A0000000041010", "Set reader tag successfully");
-
-            await tab.Operation("Get Application Tag", 3);
-            Assert.Equal("A0000000041010", Assert.Single(await tab.Get("9F06")).Value);
-            await tab.Operation("Get Application Tag", 1);
-            Assert.Empty(await tab.Get("9F06"));
-            await tab.Database(1);
-            await tab.Operation("Get Application Tag", 3);
-            Assert.Empty(await tab.Get("9F06"));
-        }
-
-        [Fact]
         public async Task SetThenGetDrlTag()
         {
             var tab = await OpenTagsTab(1);
@@ -58,22 +43,6 @@ namespace BelteRio.Tests
 
             await tab.Operation("Get DRL Tag", 2);
             Assert.Equal("000000010000", Assert.Single(await tab.Get("DFDF30")).Value);
-        }
-
-        [Fact]
-        public async Task LoadThenVerifyTagFileReportsAChangedValue()
-        {
-            await Open();
-            var access = (IEMVTagsAccess)Device.GetFunctionModel(typeof(IEMVTagsAccess));
-            var tags = EMVTagXML.TAGconfig.fromFile("Data/V5TagConfig.xml");
-            Assert.True(await access.LoadTagsToDevice(Global.Hsm, tags));
-            Assert.Empty(await access.CompareTagsWithDevice(Global.Hsm, tags));
-
-            // 9F1A changed to the value that 5F2A holds
-            string changed = Path.GetTempFileName();
-            File.WriteAllText(changed, File.ReadAllText("Data/V5TagConfig.xml").Replace("<TagValue>0840</TagValue>", "<TagValue>0978</TagValue>"));
-            var result = await access.CompareTagsWithDevice(Global.Hsm, EMVTagXML.TAGconfig.fromFile(changed));
-            Assert.Equal(new[] { KeyValuePair.Create("9F1A", "0978") }, result);
         }
 
         [Fact]
