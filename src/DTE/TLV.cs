@@ -9,9 +9,9 @@ namespace TelsaLio
     /// </summary>
     public class TLV
     {
-        public string Tag { get; set; }
-        public string Value { get; set; }
-        public int Length { get; set; }
+        public string Tag { get; }
+        public string Value { get; }
+        private int Length;
 
         /// <param name="length">Length of the value in bytes, -1 to take it from the value</param>
         public TLV(string tag, string value, int length = -1)
