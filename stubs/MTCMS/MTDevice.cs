@@ -181,7 +181,7 @@ namespace MTCMS
             else
             {
                 string tags = data.Substring(8 + SerialHex.Length, data.Length - 8 - SerialHex.Length - 8);
-                List<TLV> written = TLV.parseTLVData(TLV.getTagValue(TLV.parseTLVData(tags), "FA"));
+                List<TLV> written = TLV.parseTLVData(tags).Where(x => x.Tag != "FA").ToList();
                 if (!store.ContainsKey(kind + slot))
                     store[kind + slot] = new List<TLV>();
                 store[kind + slot].RemoveAll(x => written.Any(w => w.Tag == x.Tag));
