@@ -265,7 +265,7 @@ namespace ApolloDTE.Models.V5
             IEnumerable<CAPKItem> matched;
             IEnumerable<CAPKItem> unmatched;
             bool success = utils.CompareList(KeysFromDevice.Select(x=>x.Value), Keys.PKey, out matched, out unmatched);
-            return unmatched.ToDictionary(x => x.RID, x => x.ToTagList());
+            return unmatched.ToDictionary(x => x.RID + "-" + x.RIDKeyIndex, x => x.ToTagList());
         }
 
         public virtual Task<Dictionary<int, string>> GetDatabases(object HSM)

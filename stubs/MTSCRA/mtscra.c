@@ -237,18 +237,20 @@ unsigned int MTUSCRAOpenDevice(const char *name)
 {
     if (name && *name && strcmp(name, device_name) != 0) return 1;
     pthread_mutex_lock(&lock);
+    int changed = !connected;
     connected = 1;
     pthread_mutex_unlock(&lock);
-    if (on_state) on_state(1);
+    if (changed && on_state) on_state(1);
     return 0;
 }
 
 unsigned int MTUSCRACloseDevice(void)
 {
     pthread_mutex_lock(&lock);
+    int changed = connected;
     connected = 0;
     pthread_mutex_unlock(&lock);
-    if (on_state) on_state(0);
+    if (changed && on_state) on_state(0);
     return 0;
 }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -13,7 +14,7 @@ namespace BelteRio.Tests
     /// The jobs that both readers do alike, joined as MainWindowViewModel joins them: Global.Init, GetDeviceList and Open,
     /// GetFunctionModel, and the tab view models as a user works them
     /// </summary>
-    public abstract class ReaderTests
+    public abstract class ReaderTests : IDisposable
     {
         private protected abstract IDevice Device { get; }
         protected abstract string SerialNumber { get; }
@@ -33,6 +34,11 @@ namespace BelteRio.Tests
             Assert.True(await Device.Open(devs.First()));
             return devs;
         }
+
+        /// <summary>
+        /// Closes the reader after each test, so that the next one opens it again
+        /// </summary>
+        public void Dispose() => Device.Close().Wait();
 
         private protected async Task<TagsTab> OpenTagsTab(int database = 0)
         {

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using ApolloDTE;
 using ApolloDTE.Models;
@@ -35,6 +37,24 @@ namespace BelteRio.Tests
         }
 
         [Fact]
+        public async Task MainWindowCloseClosesTheReaderAndClearsTheWindow()
+        {
+            // Open's steps for the V5 reader; Open itself names MessageBox, which can't run here
+            var vm = new MainWindowViewModel();
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            V5.ConnectionStateChanged += (EventHandler<bool>)Delegate.CreateDelegate(typeof(EventHandler<bool>), vm, "Device_ConnectionStateChanged");
+            Assert.True(await V5.Open((await V5.GetDeviceList()).First()));
+            typeof(MainWindowViewModel).GetField("Device", flags).SetValue(vm, V5);
+            typeof(MainWindowViewModel).GetMethod("LoadTabs", flags).Invoke(vm, null);
+            await Ui.Until(() => vm.SerialNumber == SerialNumber && vm.FirmwareVersion == FirmwareVersion);
+            Assert.Equal(2, vm.MainTabs.Count);
+
+            vm.CloseCommand.Execute(null);
+            await Ui.Until(() => vm.SerialNumber == "" && vm.MainTabs == null);
+            Assert.False(V5.Opened);
+        }
+
+        [Fact]
         public async Task SetThenGetDrlTag()
         {
             var tab = await OpenTagsTab(1);
@@ -51,6 +71,8 @@ namespace BelteRio.Tests
             await Open();
             var keys = CAPK.CAPKeys.fromFile("Data/CAPKeys.xml");
             var access = (ICAPKAccess)Device.GetFunctionModel(typeof(ICAPKAccess));
+            // two keys of one RID, both missing from the reader
+            Assert.Equal(new[] { "A000000004-05", "A000000004-06" }, (await access.CompareKeysWithDevice(Global.Hsm, keys)).Keys);
             Assert.True(await access.LoadkeysToDevice(Global.Hsm, keys));
 
             var vm = new ApolloCAPKTabViewModel(Device);
@@ -77,7 +99,7 @@ namespace BelteRio.Tests
             vm.SendCommand.Execute(null);
             await Ui.Until(() => vm.Log.Contains("Remove Key (PayPass,1) -> True"));
             Assert.Equal(new byte[] { 2 }, (await ReadAll()).Select(x => x.caSlot));
-            Assert.Equal(new[] { "A000000004" }, (await access.CompareKeysWithDevice(Global.Hsm, keys)).Keys);
+            Assert.Equal(new[] { "A000000004-05" }, (await access.CompareKeysWithDevice(Global.Hsm, keys)).Keys);
 
             vm.SelectedOperation = "Remove All CA Public Keys";
             vm.SendCommand.Execute(null);
