@@ -110,7 +110,7 @@ namespace ApolloDTE.Models.V5
             bool success = await EMVTagXML.UpdateConfig1(Tags, PrepareTags, UpdateTags);
             if (success)
             {
-                Int32 db = Int32.Parse(Tags.PaymentBrandGroupID, System.Globalization.NumberStyles.HexNumber);
+                Int32 db = Int32.Parse(Tags.PaymentBrandGroupID);
                 success = await CommitConfigurationToDatabase(db);
             }
             return success;

@@ -28,7 +28,7 @@ namespace TelsaLio
         }
         private static string CheckTag(TagCfg[] tags)
         {
-            return string.Join("", tags.Select(x => x.ToString()));
+            return string.Join("", tags.Select(x => CheckTag(x)));
         }
 
         #region PackageCallback
@@ -206,8 +206,9 @@ namespace TelsaLio
                     bContinue = await updateCallback.Invoke(tagType, slot, database, readerTag, readerTagContent);
                     return bContinue;
                 }
+                return false;
             }
-            return false;
+            return true;
         }
 
         /// <summary>
@@ -971,13 +972,14 @@ namespace TelsaLio
                 XmlSerializer serializer = new XmlSerializer(typeof(TAGconfig));
 
                 // Step 02 - Initialize a writer with the desired file name (e.g. "TAG_Config_Data.xml"
-                StreamWriter writer = new StreamWriter(fileName);
+                using (StreamWriter writer = new StreamWriter(fileName))
+                {
+                    // Step 03 - Serialize the current instance of the object "TAG_Config_Data" into XML format
+                    serializer.Serialize(writer, this);
 
-                // Step 03 - Serialize the current instance of the object "TAG_Config_Data" into XML format
-                serializer.Serialize(writer, this);
-
-                // Step 04 - Close the writer and dispose of the allocated resources
-                writer.Close();
+                    // Step 04 - Close the writer and dispose of the allocated resources
+                    writer.Close();
+                }
             }
             public List<KeyValuePair<string, string>> ToTagList()
             {
@@ -1076,7 +1078,7 @@ namespace TelsaLio
             public int SlotNum;
             [XmlArray("ApplTags")]
             [XmlArrayItem("ApplTag", typeof(TagCfg))]
-            public TagCfg[] ApplTag;
+            public TagCfg[] ApplTag = new TagCfg[0];
         }
         public class PaymentBrandGroupCfg
         {

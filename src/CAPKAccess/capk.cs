@@ -76,6 +76,7 @@ namespace ApolloDTE.Models.V5
             catch
             {
                 _UIKeyInfo = "";
+                throw;
             }
             return _UIKeyInfo;
         }
@@ -226,14 +227,13 @@ namespace ApolloDTE.Models.V5
             var update = new AsyncCallbackOperation<int, int, CAPKItem,string, bool>(
                async (slot, database, key,token) =>
                {
-                   await LoadKeyToDevice(HSM,database, slot+1, key);
-                   return true;
+                   return await LoadKeyToDevice(HSM,database, slot+1, key);
                }, null, null);
 
             bool success = await CAPK.UpdateCAKeys(Keys, build, update);
             if (success)
             {
-                int db = int.Parse(Keys.PaymentBrandGroupID, System.Globalization.NumberStyles.HexNumber);
+                int db = int.Parse(Keys.PaymentBrandGroupID);
                 success = await CommitConfigurationToDatabase(db);
             }
             return success;

@@ -26,7 +26,7 @@ namespace TelsaLio
 
         virtual public bool Invoke(params object[] param)
         {
-            object o = job.Method.Invoke(null, param);
+            object o = job();
             TResult result = (TResult)o;
             _result = result;
             var type = result?.GetType();
@@ -34,7 +34,7 @@ namespace TelsaLio
             {
                 if (success != null)
                 {
-                    object r = success.Method.Invoke(null, param.Concat(new object[] { result }).ToArray());
+                    object r = success();
                     return (bool)r;
                 }
                 else
@@ -44,7 +44,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    object r = failed.Method.Invoke(null, param);
+                    object r = failed();
                     return (bool)r;
                 }
                 else

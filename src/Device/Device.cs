@@ -174,7 +174,7 @@ namespace ApolloDTE.Models.V5
                     await Task.Delay(5000);
                     success = !Opened;
                     if (success&Reopen)
-                        success = await Open("");
+                        success = await Open(DeviceURI);
 
                     if (!success)
                         ConnectionStateChanged?.Invoke(this, false);
@@ -199,15 +199,15 @@ namespace ApolloDTE.Models.V5
         /// <returns></returns>
         public Task<string> SendCommand(string Command)
         {
-            lock(lockobject)
-            {
-                return Task.Run(() => {
+            return Task.Run(() => {
+                lock(lockobject)
+                {
                     Debug.Function("V5Device - SendCommand(" + Command + ")");
                     var Resp = scra.SendCommand(Command);
                     Debug.Function("V5Device - SendCommand(" + Command + ") --> " + Resp);
                     return Resp;
-                });
-            }
+                }
+            });
         }
         /// <summary>
         /// Synchronized for some internal device commands
@@ -230,9 +230,9 @@ namespace ApolloDTE.Models.V5
         /// <returns></returns>
         public Task<string> SendExtendedCommand(string ExtendedCommand)
         {
-            lock (lockobject)
-            {
-                return Task.Run(() => {
+            return Task.Run(() => {
+                lock (lockobject)
+                {
                     ExtendedResponsed = new TaskCompletionSource<string>();
 
                     Debug.Function("V5Device - SendExtendedCommand(" + ExtendedCommand + ")");
@@ -248,8 +248,8 @@ namespace ApolloDTE.Models.V5
                         return ExtendedResponsed.Task.Result;
                     else
                         throw new TimeoutException("Timeout on extended command " + ExtendedCommand);
-                });
-            }
+                }
+            });
         }
         /// <summary>
         /// Send a IData type command
@@ -299,6 +299,7 @@ namespace ApolloDTE.Models.V5
             catch
             {
                 _UIKeyInfo = "";
+                throw;
             }
             return _UIKeyInfo;
         }

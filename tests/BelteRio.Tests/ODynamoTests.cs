@@ -16,6 +16,15 @@ namespace BelteRio.Tests
         protected override string TagFile => "Data/TagConfig.xml";
 
         [Fact]
+        public async Task ResetReopensTheReader()
+        {
+            await Open();
+            await Ui.Until(() => Connected == true);
+            Assert.True(await Device.Reset());
+            Assert.True(Device.Opened);
+        }
+
+        [Fact]
         public async Task DrlOperationReportsThatThereIsNoDrl()
         {
             var tab = await OpenTagsTab();

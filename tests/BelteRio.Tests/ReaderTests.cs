@@ -121,6 +121,12 @@ namespace BelteRio.Tests
             File.WriteAllText(changed, File.ReadAllText(TagFile).Replace("<TagValue>0840</TagValue>", "<TagValue>0978</TagValue>"));
             var result = await access.CompareTagsWithDevice(Global.Hsm, EMVTagXML.TAGconfig.fromFile(changed));
             Assert.Equal(new[] { KeyValuePair.Create("9F1A", "0978") }, result);
+
+            // an empty reader tag list and a slot without tags are skipped
+            File.WriteAllText(changed, "<TAGconfig PaymentBrandGroupID=\"0\"><ReaderTags /><Slots><SlotApplTag><SlotNum>3</SlotNum></SlotApplTag></Slots></TAGconfig>");
+            var empty = EMVTagXML.TAGconfig.fromFile(changed);
+            Assert.True(await access.LoadTagsToDevice(Global.Hsm, empty));
+            Assert.Empty(await access.CompareTagsWithDevice(Global.Hsm, empty));
         }
     }
 }

@@ -51,6 +51,20 @@ namespace BelteRio.Tests
         }
 
         [Fact]
+        public void CallbackOperationRunsTheJobThenItsSuccessOrFailureCallback()
+        {
+            var called = new List<string>();
+            string answer = "token";
+            var operation = new CallbackOperation<string>(() => answer, () => { called.Add("success"); return true; }, () => { called.Add("failed"); return false; });
+
+            Assert.True(operation.Invoke());
+            Assert.Equal("token", operation.GetResult());
+            answer = null;
+            Assert.False(operation.Invoke());
+            Assert.Equal(new[] { "success", "failed" }, called);
+        }
+
+        [Fact]
         public void UpdateCAKeysBuildsThenUpdatesEveryKeyAndStopsOnFailure()
         {
             var keys = CAPK.CAPKeys.fromFile("Data/CAPKeys.xml");

@@ -46,7 +46,10 @@ namespace ApolloDTE.ViewModels {
                 Change(nameof(Databases));
                 Change(nameof(SelectedDatabase));
             }
-            catch { }
+            catch (Exception e)
+            {
+                LogText("Exception in get databases. " + e.Message);
+            }
             Device.ConnectionStateChanged += Device_ConnectionStateChanged;
         }
 

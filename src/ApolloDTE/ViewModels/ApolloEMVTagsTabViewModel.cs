@@ -92,12 +92,19 @@ namespace ApolloDTE.ViewModels
                 this.Device = null;
             else
             {
-                var dbResult = await TagAccess.GetDatabases(Global.Hsm);
-                Databases = dbResult.ToDictionary(x => x.Value, x => x.Key);
-                SelectedDatabase = Databases.First();
+                try
+                {
+                    var dbResult = await TagAccess.GetDatabases(Global.Hsm);
+                    Databases = dbResult.ToDictionary(x => x.Value, x => x.Key);
+                    SelectedDatabase = Databases.First();
 
-                Change("Databases");
-                Change("SelectedDatabase");
+                    Change("Databases");
+                    Change("SelectedDatabase");
+                }
+                catch (Exception e)
+                {
+                    LogText("GetDatabases failed - " + e.Message);
+                }
                 
             }
                 

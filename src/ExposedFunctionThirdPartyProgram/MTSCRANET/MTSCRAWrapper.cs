@@ -106,7 +106,7 @@ namespace MTSCRANET
                 string.Format("Masked Track3:{0}\r\n", m_szTrack3DataMasked) +
                 string.Format("MagnePrint:{0}\r\n", m_szMagnePrintData) +
                 string.Format("MagnePrintLength:{0}\r\n", m_dwMagnePrintLength) +
-                string.Format("MPrintStatus={0}{1}\r\n", m_szMagnePrintStatus, m_dwMagnePrintStatus) +
+                string.Format("MPrintStatus={0},{1}\r\n", m_szMagnePrintStatus, m_dwMagnePrintStatus) +
                 string.Format("Battery Level={0}\r\n", m_dwBatteryLevel);
             }
         }

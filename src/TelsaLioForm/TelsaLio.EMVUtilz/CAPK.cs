@@ -18,7 +18,7 @@ namespace TelsaLio
 
             [XmlArray("PKeys")]
             [XmlArrayItem("PKey", typeof(CAPKItem))]
-            public CAPKItem[] PKey;
+            public CAPKItem[] PKey = new CAPKItem[0];
 
             public static CAPKeys fromReader(StreamReader reader)
             {
@@ -44,9 +44,11 @@ namespace TelsaLio
             public void ToXMLFile(string fileName)
             {
                 var serializer = new XmlSerializer(typeof(CAPKeys));
-                var textWriter = new System.IO.StreamWriter(fileName);
-                serializer.Serialize(textWriter, this);
-                textWriter.Close();
+                using (var textWriter = new System.IO.StreamWriter(fileName))
+                {
+                    serializer.Serialize(textWriter, this);
+                    textWriter.Close();
+                }
             }
 
             public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> ToTagList()

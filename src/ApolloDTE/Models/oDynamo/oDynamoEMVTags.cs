@@ -162,7 +162,7 @@ namespace ApolloDTE.Models.oDynamo
             bool success = await EMVTagXML.UpdateConfig1(Tags, getToken, update);
             if (success)
             {
-                int db = int.Parse(Tags.PaymentBrandGroupID, System.Globalization.NumberStyles.HexNumber);
+                int db = int.Parse(Tags.PaymentBrandGroupID);
                 success = await CommitConfigurationToDatabase(db);
             }
             return success;
@@ -174,7 +174,7 @@ namespace ApolloDTE.Models.oDynamo
             var response = await Device.SendCommand("C00101C10107C20108" + C4.ToString());
             var tags = GetEMVObjects(response);
             int i = 0;
-            var tagPair = tags.Select(x => new KeyValuePair<int, TagCfg>(i++, x));
+            var tagPair = tags.Select(x => new KeyValuePair<int, TagCfg>(i++, x)).ToList();
             return tagPair;
         }
 
@@ -189,7 +189,7 @@ namespace ApolloDTE.Models.oDynamo
             var response = await Device.SendCommand("C00101C10107C20106" + C4.ToString());
             var tags = GetEMVObjects(response);
             int i = 0;
-            var tagPair = tags.Select(x => new KeyValuePair<int, TagCfg>(i++, x));
+            var tagPair = tags.Select(x => new KeyValuePair<int, TagCfg>(i++, x)).ToList();
             return tagPair;
         }
 

@@ -32,13 +32,13 @@ namespace ApolloDTE.Models.oDynamo
         public Task<string> registerIncommingMessage(string msgId)
         {
             var tcs = new TaskCompletionSource<string>();
-            identifiedTasks.Add(new KeyValuePair<string, TaskCompletionSource<string>>(msgId, tcs));
+            lock (identifiedTasks) identifiedTasks.Add(new KeyValuePair<string, TaskCompletionSource<string>>(msgId, tcs));
             System.Diagnostics.Debug.WriteLine("Register task " + tcs.Task.Id + " for " + msgId);
             return tcs.Task;
         }
         public void cancelIncommingMessageTask(Task<string> task)
         {
-            identifiedTasks.RemoveAll(x => x.Value.Task == task);
+            lock (identifiedTasks) identifiedTasks.RemoveAll(x => x.Value.Task == task);
         }
         private void SendBackData(IData Data)
         {
@@ -67,20 +67,24 @@ namespace ApolloDTE.Models.oDynamo
                 string E0 = TLV.getTagValue(tlvs, "E0");
                 IncommingMessageHandlerList.Where(x => x.Key == msgId).ToList().ForEach(x => x.Value(m_ResultCode, string.IsNullOrWhiteSpace(C4) ? E0 : C4));
 
-                var tcsList = identifiedTasks.Where(x => x.Key == msgId).ToList();
-                if (tcsList.Count == 0 && msgId.StartsWith("03") && identifiedTasks.Any (x => x.Key == "02" + msgId.Substring (2)))
+                List<KeyValuePair<string, TaskCompletionSource<string>>> tcsList;
+                lock (identifiedTasks)
                 {
-                    System.Diagnostics.Debug.WriteLine ("Reponse replaced for " + msgId);
-                    msgId = "02" + msgId.Substring(2);
                     tcsList = identifiedTasks.Where(x => x.Key == msgId).ToList();
+                    if (tcsList.Count == 0 && msgId.StartsWith("03") && identifiedTasks.Any (x => x.Key == "02" + msgId.Substring (2)))
+                    {
+                        System.Diagnostics.Debug.WriteLine ("Reponse replaced for " + msgId);
+                        msgId = "02" + msgId.Substring(2);
+                        tcsList = identifiedTasks.Where(x => x.Key == msgId).ToList();
+                    }
+                    else if (tcsList.Count == 0 && msgId.StartsWith("02") && identifiedTasks.Any(x => x.Key == "03" + msgId.Substring(2)))
+                    {
+                        System.Diagnostics.Debug.WriteLine("Reponse replaced for " + msgId);
+                        msgId = "03" + msgId.Substring(2);
+                        tcsList = identifiedTasks.Where(x => x.Key == msgId).ToList();
+                    }
+                    identifiedTasks.RemoveAll(x => x.Key == msgId);
                 }
-                else if (tcsList.Count == 0 && msgId.StartsWith("02") && identifiedTasks.Any(x => x.Key == "03" + msgId.Substring(2)))
-                {
-                    System.Diagnostics.Debug.WriteLine("Reponse replaced for " + msgId);
-                    msgId = "03" + msgId.Substring(2);
-                    tcsList = identifiedTasks.Where(x => x.Key == msgId).ToList();
-                }
-                identifiedTasks.RemoveAll(x => x.Key == msgId);
                 System.Diagnostics.Debug.WriteLine("Remove for " + msgId);
                 tcsList.ForEach(x => {
                     System.Diagnostics.Debug.WriteLine("Set Result for " + x.Value.Task.Id);
@@ -135,13 +139,20 @@ namespace ApolloDTE.Models.oDynamo
             {
                 if (deviceConnectionStateChangedTask != null) deviceConnectionStateChangedTask.TrySetResult(true);
                 if (deviceDisconnectionStateChangedTask != null) deviceDisconnectionStateChangedTask.TrySetResult(false);
-                await SendCommand("C00101C10101C20150C4020100");
+                try
+                {
+                    await SendCommand("C00101C10101C20150C4020100");
+                }
+                catch (Exception e)
+                {
+                    Debug.Error("oDynamo connected - " + e.Message);
+                }
                 ConnectionStateChanged?.Invoke(this, true);
             }
             if (state == MTConnectionState.Disconnected)
             {
-                if (deviceDisconnectionStateChangedTask != null) deviceDisconnectionStateChangedTask.TrySetResult(true);
                 if (deviceConnectionStateChangedTask != null) deviceConnectionStateChangedTask.TrySetResult(false);
+                if (deviceDisconnectionStateChangedTask != null) deviceDisconnectionStateChangedTask.TrySetResult(true);
                 ConnectionStateChanged?.Invoke(this, false);
             }
         }
@@ -189,6 +200,7 @@ namespace ApolloDTE.Models.oDynamo
         }
 
         protected string hexDSN = "";
+        public string DeviceURI { get; set; }
         public async Task<bool> Open(string DeviceName)
         {
             try
@@ -196,6 +208,7 @@ namespace ApolloDTE.Models.oDynamo
                 MTDeviceInformation dev = deviceList.First(x => x.Name == DeviceName);
                 Device.setDeviceID(dev.Id);
                 Device.setAddress(dev.Address);
+                DeviceURI = DeviceName;
                 deviceConnectionStateChangedTask = new TaskCompletionSource<bool>();
                 hexDSN = "";
                 _EMVKey = "";
@@ -268,6 +281,7 @@ namespace ApolloDTE.Models.oDynamo
             catch
             {
                 _EMVKey = "";
+                throw;
             }
             return _EMVKey;
         }
@@ -380,8 +394,9 @@ namespace ApolloDTE.Models.oDynamo
 
         public async Task<bool> Reset(bool Reopen = true)
         {
+            deviceDisconnectionStateChangedTask = new TaskCompletionSource<bool>();
             bool success = await Close();
-            if (success & Reopen) success = await Open("");
+            if (success & Reopen) success = await deviceDisconnectionStateChangedTask.Task && await Open(DeviceURI);
             return success;
         }
 
