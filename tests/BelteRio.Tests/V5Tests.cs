@@ -35,10 +35,10 @@ namespace BelteRio.Tests
             // the set date and time command that MainWindowViewModel sends after connecting
             Assert.Equal("00000000", await V5.SendExtendedCommand("030C001C00" + new string('0', 32) + "0C0B0A1E000012" + "00000000"));
 
-            // two commands sent at once each get their own answer: the slot that they read
+            // commands sent at once each get their own answer: the slot that they read
+            var slots = Enumerable.Range(1, 16).Select(x => x.ToString("X2")).ToArray();
             for (int i = 0; i < 1000; i++)
             {
-                var slots = Enumerable.Range(1, 16).Select(x => x.ToString("X2")).ToArray();
                 var answers = await Task.WhenAll(slots.Select(x => V5.SendExtendedCommand("03080003" + x + "0F00")));
                 Assert.Equal(slots, answers.Select(x => x.Substring(8, 2)));
             }
