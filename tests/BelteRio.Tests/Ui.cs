@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ApolloDTE.Models;
 using ApolloDTE.ViewModels;
@@ -32,7 +33,7 @@ namespace BelteRio.Tests
         public static async Task<TagsTab> Attach(IDevice device)
         {
             var tab = new TagsTab() { Vm = new ApolloEMVTagsTabViewModel(device) };
-            tab.Vm.PropertyChanged += (s, e) => { if (e.PropertyName == "SelectedSlot") tab.SlotChanges++; };
+            tab.Vm.PropertyChanged += (s, e) => { if (e.PropertyName == "SelectedSlot") Interlocked.Increment(ref tab.SlotChanges); };
             tab.Vm.AttachDevice(device);
             await Ui.Until(() => tab.SlotChanges == 2);
             return tab;
