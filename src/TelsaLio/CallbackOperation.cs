@@ -25,16 +25,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(params object[] param)
         {
-            object o = job();
-            TResult result = (TResult)o;
+            TResult result = job();
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    object r = success();
-                    return (bool)r;
+                    return success();
                 }
                 else
                     return true;
@@ -43,8 +41,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    object r = failed();
-                    return (bool)r;
+                    return failed();
                 }
                 else
                     return false;
@@ -74,16 +71,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(T t)
         {
-            object o = job(t);
-            TResult result = (TResult)o;
+            TResult result = job(t);
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool r = success(t);
-                    return r;
+                    return success(t);
                 }
                 else
                     return true;
@@ -92,8 +87,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool r = failed(t);
-                    return r;
+                    return failed(t);
                 }
                 else
                     return false;
@@ -124,16 +118,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(T1 t1, T2 t2)
         {
-            object o = job(t1, t2);
-            TResult result = (TResult)o;
+            TResult result = job(t1, t2);
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool r = success(t1, t2);
-                    return r;
+                    return success(t1, t2);
                 }
                 else
                     return true;
@@ -142,8 +134,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool r = failed(t1, t2);
-                    return r;
+                    return failed(t1, t2);
                 }
                 else
                     return false;
@@ -174,16 +165,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(T1 t1, T2 t2, T3 t3)
         {
-            object o = job(t1, t2, t3);
-            TResult result = (TResult)o;
+            TResult result = job(t1, t2, t3);
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool r = success(t1, t2, t3);
-                    return r;
+                    return success(t1, t2, t3);
                 }
                 else
                     return true;
@@ -192,8 +181,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool r = failed(t1, t2, t3);
-                    return r;
+                    return failed(t1, t2, t3);
                 }
                 else
                     return false;
@@ -224,16 +212,14 @@ namespace TelsaLio
 
         virtual public async Task<bool> Invoke(T1 t1, T2 t2, T3 t3)
         {
-            Task<TResult> result = job(t1, t2, t3);
-            TResult r = await result;
-            _result = r;
-            var type = r?.GetType();
-            if ((type != typeof(bool) && r != null) || (type == typeof(bool) && (r.ToString() == "True")))
+            TResult result = await job(t1, t2, t3);
+            _result = result;
+            var type = result?.GetType();
+            if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool k = success(t1, t2, t3);
-                    return k;
+                    return success(t1, t2, t3);
                 }
                 else
                     return true;
@@ -242,8 +228,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool k = failed(t1, t2, t3);
-                    return k;
+                    return failed(t1, t2, t3);
                 }
                 else
                     return false;
@@ -274,16 +259,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(T1 t1, T2 t2, T3 t3, T4 t4)
         {
-            object o = job(t1, t2, t3, t4);
-            TResult result = (TResult)o;
+            TResult result = job(t1, t2, t3, t4);
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool r = success(t1, t2, t3, t4);
-                    return r;
+                    return success(t1, t2, t3, t4);
                 }
                 else
                     return true;
@@ -292,8 +275,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool r = failed(t1, t2, t3, t4);
-                    return r;
+                    return failed(t1, t2, t3, t4);
                 }
                 else
                     return false;
@@ -324,16 +306,14 @@ namespace TelsaLio
 
         virtual public async Task<bool> Invoke(T1 t1, T2 t2, T3 t3, T4 t4)
         {
-            Task<TResult> result = job(t1, t2, t3, t4);
-            TResult r = await result;
-            _result = r;
-            var type = r?.GetType();
-            if ((type != typeof(bool) && r != null) || (type == typeof(bool) && (r.ToString() == "True")))
+            TResult result = await job(t1, t2, t3, t4);
+            _result = result;
+            var type = result?.GetType();
+            if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool k = success(t1, t2, t3, t4);
-                    return k;
+                    return success(t1, t2, t3, t4);
                 }
                 else
                     return true;
@@ -342,8 +322,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool k = failed(t1, t2, t3, t4);
-                    return k;
+                    return failed(t1, t2, t3, t4);
                 }
                 else
                     return false;
@@ -374,16 +353,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(T1 t1, T2 t2, T3 t3, T4 t4, T5 t5)
         {
-            object o = job(t1, t2, t3, t4, t5);
-            TResult result = (TResult)o;
+            TResult result = job(t1, t2, t3, t4, t5);
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool r = success(t1, t2, t3, t4, t5);
-                    return r;
+                    return success(t1, t2, t3, t4, t5);
                 }
                 else
                     return true;
@@ -392,8 +369,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool r = failed(t1, t2, t3, t4, t5);
-                    return r;
+                    return failed(t1, t2, t3, t4, t5);
                 }
                 else
                     return false;
@@ -424,16 +400,14 @@ namespace TelsaLio
 
         virtual public async Task<bool> Invoke(T1 t1, T2 t2, T3 t3, T4 t4, T5 t5)
         {
-            Task<TResult> result = job(t1, t2, t3, t4, t5);
-            TResult r = await result;
-            _result = r;
-            var type = r?.GetType();
-            if ((type != typeof(bool) && r != null) || (type == typeof(bool) && (r.ToString() == "True")))
+            TResult result = await job(t1, t2, t3, t4, t5);
+            _result = result;
+            var type = result?.GetType();
+            if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool k = success(t1, t2, t3, t4, t5);
-                    return k;
+                    return success(t1, t2, t3, t4, t5);
                 }
                 else
                     return true;
@@ -442,8 +416,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool k = failed(t1, t2, t3, t4, t5);
-                    return k;
+                    return failed(t1, t2, t3, t4, t5);
                 }
                 else
                     return false;
@@ -476,16 +449,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(T1 t1, T2 t2, T3 t3, T4 t4, T5 t5, T6 t6)
         {
-            object o = job(t1, t2, t3, t4, t5, t6);
-            TResult result = (TResult)o;
+            TResult result = job(t1, t2, t3, t4, t5, t6);
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool r = success(t1, t2, t3, t4, t5, t6);
-                    return r;
+                    return success(t1, t2, t3, t4, t5, t6);
                 }
                 else
                     return true;
@@ -494,8 +465,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool r = failed(t1, t2, t3, t4, t5, t6);
-                    return r;
+                    return failed(t1, t2, t3, t4, t5, t6);
                 }
                 else
                     return false;
@@ -526,16 +496,14 @@ namespace TelsaLio
 
         virtual public bool Invoke(T1 t1, T2 t2, T3 t3, T4 t4, T5 t5, T6 t6, T7 t7)
         {
-            object o = job(t1, t2, t3, t4, t5, t6, t7);
-            TResult result = (TResult)o;
+            TResult result = job(t1, t2, t3, t4, t5, t6, t7);
             _result = result;
             var type = result?.GetType();
             if ((type != typeof(bool) && result != null) || (type == typeof(bool) && (result.ToString() == "True")))
             {
                 if (success != null)
                 {
-                    bool r = success(t1, t2, t3, t4, t5, t6, t7);
-                    return r;
+                    return success(t1, t2, t3, t4, t5, t6, t7);
                 }
                 else
                     return true;
@@ -544,8 +512,7 @@ namespace TelsaLio
             {
                 if (failed != null)
                 {
-                    bool r = failed(t1, t2, t3, t4, t5, t6, t7);
-                    return r;
+                    return failed(t1, t2, t3, t4, t5, t6, t7);
                 }
                 else
                     return false;
