@@ -128,7 +128,7 @@ namespace ApolloDTE.Models.V5
                 var hsm = HSM as IHSM;
                 string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn);
                 string Command = "03090018000100" + database.ToString("X2") + dsn + mac;
-                var Result = await Device.SendExtendedCommand(Command);
+                await Device.SendExtendedCommand(Command);
                 bool success = (Device.GetResultCode() == 0);
                 if (success)
                 {
@@ -155,7 +155,7 @@ namespace ApolloDTE.Models.V5
                 string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn + f8);
                 string Content = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + dsn + f8 + mac;
                 string Command = "0309" + (Content.Length / 2).ToString("X4") + Content;
-                var Result = await Device.SendExtendedCommand(Command);
+                await Device.SendExtendedCommand(Command);
                 bool success = (Device.GetResultCode() == 0);
                 if (success)
                 {
@@ -205,10 +205,10 @@ namespace ApolloDTE.Models.V5
                 var hsm = HSM as IHSM;
                 string tags = "DFDF790100DFDF7A0100DFDF7B0100DFDF7C0100DFDF7D0100";
                 TLV f8 = new TLV("FA", tags, -1);
-                string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn + (string)f8);
+                string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn + f8);
                 string Content = $"00{slot.ToString("X2")}01{database.ToString("X2")}{dsn}{f8}{mac}";
                 string Command = "0309" + (Content.Length / 2).ToString("X4") + Content;
-                var Result = await Device.SendExtendedCommand(Command);
+                await Device.SendExtendedCommand(Command);
                 bool success = (Device.GetResultCode() == 0);
                 if (success)
                 {
@@ -246,7 +246,7 @@ namespace ApolloDTE.Models.V5
         protected async Task<bool> CommitConfigurationToDatabase(int db)
         {
             string Command = "030E0001" + db.ToString("X2");
-            var Resp = await Device.SendExtendedCommand(Command);
+            await Device.SendExtendedCommand(Command);
             return (Device.GetResultCode() == 0);
         }
         public async Task<Dictionary<string, string>> CompareKeysWithDevice(object HSM,CAPKeys Keys)
@@ -258,13 +258,9 @@ namespace ApolloDTE.Models.V5
             if (!int.TryParse(Keys.PaymentBrandGroupID, out database))
                 throw new InvalidCastException("Database is not valid");
             var KeysFromDevice = await ReadAllKeys(HSM,database);
-            foreach(var Key in KeysFromDevice)
-            {
-                var TokenGet = Key.Value.ToTagVerifyList();
-            }
             IEnumerable<CAPKItem> matched;
             IEnumerable<CAPKItem> unmatched;
-            bool success = utils.CompareList(KeysFromDevice.Select(x=>x.Value), Keys.PKey, out matched, out unmatched);
+            utils.CompareList(KeysFromDevice.Select(x=>x.Value), Keys.PKey, out matched, out unmatched);
             return unmatched.ToDictionary(x => x.RID + "-" + x.RIDKeyIndex, x => x.ToTagList());
         }
 

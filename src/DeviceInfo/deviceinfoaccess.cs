@@ -29,10 +29,7 @@ namespace ApolloDTE.Models.V5
 
         public Task<IEnumerable<string>> GetInfoID()
         {
-            return Task.Run(new Func<IEnumerable<string>>(() => {
-                var Result =GetInfoFunctionList.Keys.Select(x => x).Concat(Capabilities.Keys);
-                return Result;
-            }));
+            return Task.Run(() => GetInfoFunctionList.Keys.Select(x => x).Concat(Capabilities.Keys));
         }
         #region Private IDInfo functions
         private async Task<string> GetSerialNumber()

@@ -1065,8 +1065,7 @@ namespace TelsaLio
             public string TagValue="";
             public override string ToString()
             {
-                string len = TagLen;
-                return CheckValue(Tag) + CheckValue(len) + CheckValue(TagValue);                
+                return CheckValue(Tag) + CheckValue(TagLen) + CheckValue(TagValue);                
             }
             public KeyValuePair<string, string> ToKeyValuePair()
             {

@@ -197,9 +197,6 @@ namespace ApolloDTE.ViewModels
                    LogText("Load Tags from " + ofd.FileName +  " exception : " + e.Message);
                 }
             }
-            else
-            {
-            }
 
         }
 
@@ -227,9 +224,6 @@ namespace ApolloDTE.ViewModels
                 {
                     LogText("Load Tags from " + ofd.FileName + " exception : " + e.Message);
                 }
-            }
-            else
-            {
             }
 
         }

@@ -135,7 +135,7 @@ namespace ApolloDTE.Models.oDynamo
                     string tagsData = string.Join("", tags.Select(x => x.ToString()));
                     TLV FA = new TLV("FA", tagsData);
                     String DSN = await Device.GetDSN();
-                    string DataToMac = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + DSN + (string)FA;
+                    string DataToMac = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + DSN + FA;
                     string MAC = await Device.CBCMAC(DataToMac, HSM);
                     return DataToMac + MAC;
                 }
@@ -198,7 +198,6 @@ namespace ApolloDTE.Models.oDynamo
             string tagList = string.Join("", Tag.Select(x => x.Tag + x.TagLen + x.TagValue));
             TLV FA = new TLV("FA", tagList);
             String Content = FA.ToString();
-            String dataLength = (Content.Length / 2 + 3).ToString("X4");
             TLV C4 = new TLV("C4", slot.ToString("X2") + "00" + database.ToString("X2") + Content);
 
             var response = await Device.SendCommand("C00101C10107C20108" + C4.ToString());
@@ -216,7 +215,6 @@ namespace ApolloDTE.Models.oDynamo
             string tagList = string.Join("", Tag.Select(x => x.Tag + x.TagLen + x.TagValue));
             TLV FA = new TLV("FA", tagList);
             String Content = FA.ToString();
-            String dataLength = (Content.Length / 2 + 3).ToString("X4");
             TLV C4 = new TLV("C4", slot.ToString("X2") + "00" + database.ToString("X2") + Content);
 
             var response = await Device.SendCommand("C00101C10107C20106" + C4.ToString());
@@ -236,7 +234,7 @@ namespace ApolloDTE.Models.oDynamo
         protected async Task<bool> WriteApplicationTagData(int database, int slot, string data)
         {
             TLV C4 = new TLV("C4", data);
-            var response = await Device.SendBigBlockString("C00101C10107C20107" + C4.ToString(), 48);
+            await Device.SendBigBlockString("C00101C10107C20107" + C4.ToString(), 48);
             bool success = Device.ResultCode == 0;
             if (success)
                 success = await CommitConfigurationToDatabase(database);
@@ -249,7 +247,7 @@ namespace ApolloDTE.Models.oDynamo
             TLV FA = new TLV("FA", tagList);
 
             String DSN = await Device.GetDSN();
-            string DataToMac = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + DSN + (string)FA;
+            string DataToMac = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + DSN + FA;
             string MAC = await Device.CBCMAC(DataToMac, HSM);
             return await WriteApplicationTagData(database, slot, DataToMac + MAC);
         }
@@ -262,7 +260,7 @@ namespace ApolloDTE.Models.oDynamo
         protected async Task<bool> WriteReaderTagData(int database, int slot, string data)
         {
             TLV C4 = new TLV("C4", data);
-            var response = await Device.SendBigBlockString("C00101C10107C20105" + C4.ToString(), 48);
+            await Device.SendBigBlockString("C00101C10107C20105" + C4.ToString(), 48);
             bool success = Device.ResultCode == 0;
             if (success)
                 success = await CommitConfigurationToDatabase(database);
@@ -276,7 +274,7 @@ namespace ApolloDTE.Models.oDynamo
 
 
             String DSN = await Device.GetDSN();
-            string DataToMac = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + DSN + (string)FA;
+            string DataToMac = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + DSN + FA;
             string MAC = await Device.CBCMAC(DataToMac, HSM);
             return await WriteReaderTagData(database, slot, DataToMac + MAC);
 

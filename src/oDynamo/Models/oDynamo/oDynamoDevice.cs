@@ -195,8 +195,7 @@ namespace ApolloDTE.Models.oDynamo
             deviceArrivedTask = new TaskCompletionSource<string[]>();
             Device.setConnectionType(Type);
             Device.requestDeviceList(Type);
-            string[] result = await deviceArrivedTask.Task;
-            return result;
+            return await deviceArrivedTask.Task;
         }
 
         protected string hexDSN = "";
@@ -292,8 +291,7 @@ namespace ApolloDTE.Models.oDynamo
             {
                 string dsnResp = await SendCommand("C00101C10100C20128");
                 var tlvs = TLV.parseTLVData(dsnResp);
-                string dsnHex = TLV.getTagValue(tlvs, "C4");
-                hexDSN = dsnHex;
+                hexDSN = TLV.getTagValue(tlvs, "C4");
             }
             return hexDSN;
         }
@@ -317,7 +315,7 @@ namespace ApolloDTE.Models.oDynamo
             string bigblock = "C00101C10101C20110";
 
             string pheader = "00000400" + utils.HexStringSwapOrder((command.Length / 2).ToString("X8"));
-            cmds.Add(bigblock + (string)new TLV("C4", pheader, -1));
+            cmds.Add(bigblock + new TLV("C4", pheader, -1));
             int blockId = 1;
             string toSendData = command;
             while (toSendData.Length > 0)
@@ -334,7 +332,7 @@ namespace ApolloDTE.Models.oDynamo
                     toSendData = "";
                 }
                 string Body = utils.HexStringSwapOrder(blockId.ToString("X4")) + utils.HexStringSwapOrder((toSend.Length / 2).ToString("X4")) + toSend;
-                cmds.Add(bigblock + (string)new TLV("C4", Body, -1));
+                cmds.Add(bigblock + new TLV("C4", Body, -1));
                 blockId++;
             }
             return cmds.ToArray();
@@ -350,13 +348,11 @@ namespace ApolloDTE.Models.oDynamo
             var task = registerIncommingMessage(msgId);
             try
             { 
-                int i = 0;
                 foreach (string cmd in cmds)
                 {
                     System.Diagnostics.Debug.WriteLine(DateTime.Now + "SendCommand - " + cmd);
                     string response = await SendCommand(cmd);
                     System.Diagnostics.Debug.WriteLine(DateTime.Now + "Response - " + response);
-                    i++;
                     var tlvs = TLV.parseTLVData(response);
                     string resultCode = TLV.getTagValue(tlvs, "C3");
                     if (resultCode != "00")

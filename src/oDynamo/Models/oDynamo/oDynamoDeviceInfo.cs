@@ -30,7 +30,7 @@ namespace ApolloDTE.Models.oDynamo
 
         public Task<IEnumerable<string>> GetInfoID()
         {
-            return Task.Run(() => GetInfoFunctionList.Keys.Select (x => x) as IEnumerable<string>);
+            return Task.Run(() => GetInfoFunctionList.Keys.Select (x => x));
         }
 
         private async Task<string> GetSerialNumber()
