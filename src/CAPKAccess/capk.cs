@@ -151,9 +151,9 @@ namespace ApolloDTE.Models.V5
 
                 var hsm = HSM as IHSM;
                 string tags = key.ToTagList();
-                string f8 = "FA82" + (tags.Length / 2).ToString("X4") + tags;
-                string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn + f8);
-                string Content = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + dsn + f8 + mac;
+                string FA = "FA82" + (tags.Length / 2).ToString("X4") + tags;
+                string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn + FA);
+                string Content = "00" + slot.ToString("X2") + "01" + database.ToString("X2") + dsn + FA + mac;
                 string Command = "0309" + (Content.Length / 2).ToString("X4") + Content;
                 await Device.SendExtendedCommand(Command);
                 bool success = (Device.GetResultCode() == 0);
@@ -204,9 +204,9 @@ namespace ApolloDTE.Models.V5
 
                 var hsm = HSM as IHSM;
                 string tags = "DFDF790100DFDF7A0100DFDF7B0100DFDF7C0100DFDF7D0100";
-                TLV f8 = new TLV("FA", tags, -1);
-                string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn + f8);
-                string Content = $"00{slot.ToString("X2")}01{database.ToString("X2")}{dsn}{f8}{mac}";
+                TLV FA = new TLV("FA", tags, -1);
+                string mac = await hsm.CBCMAC(null, "Test/BDK" + KSID, "1", InitialKSN, dsn + FA);
+                string Content = $"00{slot.ToString("X2")}01{database.ToString("X2")}{dsn}{FA}{mac}";
                 string Command = "0309" + (Content.Length / 2).ToString("X4") + Content;
                 await Device.SendExtendedCommand(Command);
                 bool success = (Device.GetResultCode() == 0);

@@ -51,7 +51,7 @@ namespace TelsaLio
                 }
             }
 
-            public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> ToTagList()
+            public List<KeyValuePair<string, string>> ToTagList()
             {
                 List<KeyValuePair<string, string>> keys = new List<KeyValuePair<string, string>>();
                 for (int i = 0; i < PKey.Length; i++)
@@ -106,22 +106,22 @@ namespace TelsaLio
 
             internal string ToTagList()
             {
-                var b1 = new EMVTagXML.TagCfg() { Tag = "DFDF79", TagValue = RID.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
-                b1.TagLen = MakeTagLength(b1.TagValue.Length / 2);
+                var rid = new EMVTagXML.TagCfg() { Tag = "DFDF79", TagValue = RID.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
+                rid.TagLen = MakeTagLength(rid.TagValue.Length / 2);
 
-                var b2 = new EMVTagXML.TagCfg() { Tag = "DFDF7A", TagValue = RIDKeyIndex.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
-                b2.TagLen = MakeTagLength(b2.TagValue.Length / 2);
+                var keyIndex = new EMVTagXML.TagCfg() { Tag = "DFDF7A", TagValue = RIDKeyIndex.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
+                keyIndex.TagLen = MakeTagLength(keyIndex.TagValue.Length / 2);
 
-                var b3 = new EMVTagXML.TagCfg() { Tag = "DFDF7B", TagValue = Modulus.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
-                b3.TagLen = MakeTagLength(b3.TagValue.Length / 2);
+                var modulus = new EMVTagXML.TagCfg() { Tag = "DFDF7B", TagValue = Modulus.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
+                modulus.TagLen = MakeTagLength(modulus.TagValue.Length / 2);
 
-                var b4 = new EMVTagXML.TagCfg() { Tag = "DFDF7C", TagValue = Exponent.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
-                b4.TagLen = MakeTagLength(b4.TagValue.Length / 2);
+                var exponent = new EMVTagXML.TagCfg() { Tag = "DFDF7C", TagValue = Exponent.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
+                exponent.TagLen = MakeTagLength(exponent.TagValue.Length / 2);
 
-                var b5 = new EMVTagXML.TagCfg() { Tag = "DFDF7D", TagValue = CheckSum.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
-                b5.TagLen = MakeTagLength(b5.TagValue.Length / 2);
+                var checkSum = new EMVTagXML.TagCfg() { Tag = "DFDF7D", TagValue = CheckSum.Replace(" ", "").Replace(System.Environment.NewLine, "").Replace("\t", "").Replace("\n", "").Replace("\r", "") };
+                checkSum.TagLen = MakeTagLength(checkSum.TagValue.Length / 2);
 
-                return b1.ToString() + b2.ToString() + b3.ToString() + b4.ToString() + b5.ToString();
+                return rid.ToString() + keyIndex.ToString() + modulus.ToString() + exponent.ToString() + checkSum.ToString();
                 
             }
 
@@ -147,19 +147,19 @@ namespace TelsaLio
 
             public List<KeyValuePair<string, string>> ToTagVerifyList()
             {
-                var b1 = new EMVTagXML.TagCfg() { Tag = "DFDF79", TagLen = MakeTagLength(RID.Length / 2), TagValue = RID.ToUpper() };
-                var b2 = new EMVTagXML.TagCfg() { Tag = "DFDF7A", TagLen = MakeTagLength(RIDKeyIndex.Length / 2), TagValue = RIDKeyIndex.ToUpper() };
-                var b3 = new EMVTagXML.TagCfg() { Tag = "DFDF7B", TagLen = MakeTagLength(Modulus.Length / 2), TagValue = Modulus.ToUpper() };
-                var b4 = new EMVTagXML.TagCfg() { Tag = "DFDF7C", TagLen = MakeTagLength(Exponent.Length / 2), TagValue = Exponent.ToUpper() };
-                var b5 = new EMVTagXML.TagCfg() { Tag = "DFDF7D", TagLen = MakeTagLength(CheckSum.Length / 2), TagValue = CheckSum.ToUpper() };
+                var rid = new EMVTagXML.TagCfg() { Tag = "DFDF79", TagLen = MakeTagLength(RID.Length / 2), TagValue = RID.ToUpper() };
+                var keyIndex = new EMVTagXML.TagCfg() { Tag = "DFDF7A", TagLen = MakeTagLength(RIDKeyIndex.Length / 2), TagValue = RIDKeyIndex.ToUpper() };
+                var modulus = new EMVTagXML.TagCfg() { Tag = "DFDF7B", TagLen = MakeTagLength(Modulus.Length / 2), TagValue = Modulus.ToUpper() };
+                var exponent = new EMVTagXML.TagCfg() { Tag = "DFDF7C", TagLen = MakeTagLength(Exponent.Length / 2), TagValue = Exponent.ToUpper() };
+                var checkSum = new EMVTagXML.TagCfg() { Tag = "DFDF7D", TagLen = MakeTagLength(CheckSum.Length / 2), TagValue = CheckSum.ToUpper() };
 
-                var l = new List<KeyValuePair<string, string>>();
-                l.Add(b1.ToKeyValuePair());
-                l.Add(b2.ToKeyValuePair());
-                l.Add(b3.ToKeyValuePair());
-                l.Add(b4.ToKeyValuePair());
-                l.Add(b5.ToKeyValuePair());
-                return l;
+                var list = new List<KeyValuePair<string, string>>();
+                list.Add(rid.ToKeyValuePair());
+                list.Add(keyIndex.ToKeyValuePair());
+                list.Add(modulus.ToKeyValuePair());
+                list.Add(exponent.ToKeyValuePair());
+                list.Add(checkSum.ToKeyValuePair());
+                return list;
             }
 
             internal string ToDynaProBigBlockData()

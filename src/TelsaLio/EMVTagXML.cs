@@ -581,7 +581,7 @@ namespace TelsaLio
         /// <param name="config">EMV Tag configuration to be written</param>
         /// <param name="packageCallback">Callback that builds the message for each tag group</param>
         /// <param name="updateCallback">Callback that writes the built message to the device</param>
-        internal static bool UpdateConfig1(TAGconfig config, CallbackOperation<TagTypeValue, int, int, string, string> packageCallback, CallbackOperation<TagTypeValue, int, int, string, string,bool> updateCallback)
+        internal static bool UpdateConfigByGroup(TAGconfig config, CallbackOperation<TagTypeValue, int, int, string, string> packageCallback, CallbackOperation<TagTypeValue, int, int, string, string,bool> updateCallback)
         {
             if (config != null)
             {
@@ -673,7 +673,7 @@ namespace TelsaLio
         /// <param name="config">EMV Tag configuration to be written</param>
         /// <param name="packageCallback">Callback that builds the message for each tag group</param>
         /// <param name="updateCallback">Async callback that writes the built message to the device</param>
-        internal static async Task<bool> UpdateConfig1(TAGconfig config, CallbackOperation< TagTypeValue, int, int, string, string> packageCallback, AsyncCallbackOperation<TagTypeValue, int, int, string, string,bool> updateCallback)
+        internal static async Task<bool> UpdateConfigByGroup(TAGconfig config, CallbackOperation< TagTypeValue, int, int, string, string> packageCallback, AsyncCallbackOperation<TagTypeValue, int, int, string, string,bool> updateCallback)
         {
             if (config != null)
             {
@@ -765,7 +765,7 @@ namespace TelsaLio
         /// <param name="config">EMV Tag configuration to be written</param>
         /// <param name="packageCallback">Async callback that builds the message for each tag group</param>
         /// <param name="updateCallback">Async callback that writes the built message to the device</param>
-        internal static async Task<bool> UpdateConfig1(TAGconfig config, AsyncCallbackOperation<TagTypeValue, int, int, string, string> packageCallback, AsyncCallbackOperation<TagTypeValue, int, int, string, string,bool> updateCallback)
+        internal static async Task<bool> UpdateConfigByGroup(TAGconfig config, AsyncCallbackOperation<TagTypeValue, int, int, string, string> packageCallback, AsyncCallbackOperation<TagTypeValue, int, int, string, string,bool> updateCallback)
         {
             if (config != null)
             {
@@ -857,7 +857,7 @@ namespace TelsaLio
         /// <param name="config">EMV Tag configuration to be written</param>
         /// <param name="packageCallback">Async callback that builds the message for each tag group</param>
         /// <param name="updateCallback">Async callback that writes the built message to the device</param>
-        internal static async Task<bool> UpdateConfig1(TAGconfig config, AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string> packageCallback, AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string,bool> updateCallback)
+        internal static async Task<bool> UpdateConfigByGroup(TAGconfig config, AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string> packageCallback, AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string,bool> updateCallback)
         {
             if (config != null)
             {

@@ -52,7 +52,7 @@ namespace ApolloDTE.ViewModels
             Title = "EMV Tags";
             Tags = new EMVTagListViewModel();
 
-            OperationActions.Add("Get All Terminal Tags", GetAllTermianlTags);
+            OperationActions.Add("Get All Terminal Tags", GetAllTerminalTags);
             OperationActions.Add("Get Terminal Tag", GetTerminalTag);
             if(Global.Hsm != null)
             {
@@ -241,7 +241,7 @@ namespace ApolloDTE.ViewModels
             }
         }
 
-        private async void GetAllTermianlTags()
+        private async void GetAllTerminalTags()
         {
             try
             {

@@ -54,14 +54,14 @@ namespace ApolloDTE.Models.V5
                 new TagCfg {Tag="DFDF2A" }
             };
             TagCfg[] retrieved = await ReadReaderTag(HSM, database, 1, tags);
-            int AppSlots = 16;
+            int DRLSlots = 16;
             if (retrieved.Count() > 0 && retrieved[0].Tag == "DFDF2A")
             {
-                AppSlots = Int32.Parse(retrieved[0].TagValue, System.Globalization.NumberStyles.HexNumber);
+                DRLSlots = Int32.Parse(retrieved[0].TagValue, System.Globalization.NumberStyles.HexNumber);
             }
 
             HashSet<int> Result = new HashSet<int>();
-            for (int i = 0; i < AppSlots; i++) Result.Add(i + 1);
+            for (int i = 0; i < DRLSlots; i++) Result.Add(i + 1);
             return Result;
         }
 
@@ -107,7 +107,7 @@ namespace ApolloDTE.Models.V5
                     else throw new InvalidOperationException(String.Format("Tag type ({0}) is not supported!", tagType));
                     return Device.GetResultCode() == 0;
                 });
-            bool success = await EMVTagXML.UpdateConfig1(Tags, PrepareTags, UpdateTags);
+            bool success = await EMVTagXML.UpdateConfigByGroup(Tags, PrepareTags, UpdateTags);
             if (success)
             {
                 Int32 db = Int32.Parse(Tags.PaymentBrandGroupID);

@@ -23,11 +23,11 @@ namespace ApolloDTE.Models.oDynamo
         {
             List<TLV> Objects = TLV.parseTLVData(Response);
 
-            var C0out = TLV.getTagValue(Objects, "C4");
+            var C4 = TLV.getTagValue(Objects, "C4");
             String resp = "";
-            if (!String.IsNullOrWhiteSpace(C0out))
+            if (!String.IsNullOrWhiteSpace(C4))
             {
-                Objects = TLV.parseTLVData(C0out.Substring(4));
+                Objects = TLV.parseTLVData(C4.Substring(4));
             }
             resp = TLV.getTagValue(Objects, "FA");
             List<TLV> objs = TLV.parseTLVData(resp);
@@ -159,7 +159,7 @@ namespace ApolloDTE.Models.oDynamo
                 }
                 );
 
-            bool success = await EMVTagXML.UpdateConfig1(Tags, getToken, update);
+            bool success = await EMVTagXML.UpdateConfigByGroup(Tags, getToken, update);
             if (success)
             {
                 int db = int.Parse(Tags.PaymentBrandGroupID);
