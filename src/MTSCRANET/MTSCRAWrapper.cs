@@ -24,9 +24,9 @@ namespace MTSCRANET
         public struct MTMSRDATA
         {
             const int DEF_MSR_DATA_LEN = 256;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256 * 3)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DEF_MSR_DATA_LEN * 3)]
             public string m_szCardData;             //Card Track Data. With delimiters if sending command TransArm.
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256 * 3)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DEF_MSR_DATA_LEN * 3)]
             public string m_szCardDataMasked;       //Masked Card Track Data. With delimiters if sending command TransArm.
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DEF_MSR_DATA_LEN)]
             public string m_szTrack1Data;           //Track 1 Data. If data is encrypted, this is raw data in hex string without delimiters

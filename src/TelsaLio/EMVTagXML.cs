@@ -967,17 +967,17 @@ namespace TelsaLio
             }
             public void ToXMLFile(string fileName)
             {
-                // Step 01 - Creat an Instance of XMLSerializer and call it "serializer"
-                // this instance will be capable of handling objects of type "TAG_Config_Data"
+                // Create an Instance of XMLSerializer and call it "serializer"
+                // this instance will be capable of handling objects of type "TAGconfig"
                 XmlSerializer serializer = new XmlSerializer(typeof(TAGconfig));
 
-                // Step 02 - Initialize a writer with the desired file name (e.g. "TAG_Config_Data.xml"
+                // Initialize a writer with the desired file name (e.g. "TAGconfig.xml"
                 using (StreamWriter writer = new StreamWriter(fileName))
                 {
-                    // Step 03 - Serialize the current instance of the object "TAG_Config_Data" into XML format
+                    // Serialize the current instance of the object "TAGconfig" into XML format
                     serializer.Serialize(writer, this);
 
-                    // Step 04 - Close the writer and dispose of the allocated resources
+                    // Close the writer and dispose of the allocated resources
                     writer.Close();
                 }
             }
